@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using OpticsLib;
 using UsbIssStandIn;
 using Xunit;
@@ -26,9 +28,12 @@ namespace OpticsLibrary.Tests
         }
 
         [Fact]
-        public void InitDeviceReturns01WhenThePortWillNotOpen()
+        public void InitDeviceReturns01WhenThePortWillNotOpenAndTimesOutWhenTheAdapterDoesNotAnswer()
         {
             Assert.Equal(0x01, new OpticsDevice().InitDevice("/dev/no-such-port"));
+            // A new pseudo-terminal's master side opens as a port, but nothing answers on it
+            Task<byte> Init = Task.Run(() => new OpticsDevice().InitDevice("/dev/ptmx"));
+            Assert.IsType<TimeoutException>(Assert.Throws<AggregateException>(() => Init.Wait(5000)).InnerException);
         }
 
         [Fact]
