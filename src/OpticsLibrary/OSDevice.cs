@@ -52,7 +52,7 @@ namespace OpticsLib
                 TransmitBuffer[1] = 0x01;
                 this.USB_I2C.Write(TransmitBuffer, 0, 2); // load instr and address to buffer to send
                 // Receive (and ignore) status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 FlagAdd = ReceiveBuffer[0];
                 Thread.Sleep(6);
@@ -73,7 +73,7 @@ namespace OpticsLib
                     TransmitBuffer[3] = 0x01;
                     this.USB_I2C.Write(TransmitBuffer, 0, 4); // load instr and address to buffer to send
                     // Receive read data and status byte
-                    SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                    SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                     this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                     DataToRead[ii] = ReceiveBuffer[0];
                     ii += 0x01;
@@ -92,7 +92,7 @@ namespace OpticsLib
                 TransmitBuffer[3] = 0x01;
                 this.USB_I2C.Write(TransmitBuffer, 0, 4); // load instr and address to buffer to send
                 // Receive read data and status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 Thread.Sleep(6);
                 DataToRead[255] = ReceiveBuffer[0];
@@ -105,7 +105,7 @@ namespace OpticsLib
                 TransmitBuffer[1] = 0x02;
                 this.USB_I2C.Write(TransmitBuffer, 0, 2); // load instr and address to buffer to send
                 // Receive (and ignore) status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 FlagAdd = ReceiveBuffer[0];
                 Thread.Sleep(6);
@@ -117,7 +117,7 @@ namespace OpticsLib
                 TransmitBuffer[3] = 0x01;
                 TransmitBuffer[4] = XFPPageNum;
                 this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 FlagAdd = ReceiveBuffer[0];
                 Thread.Sleep(6);
@@ -130,7 +130,7 @@ namespace OpticsLib
                     TransmitBuffer[2] = ii;
                     TransmitBuffer[3] = 0x01;
                     this.USB_I2C.Write(TransmitBuffer, 0, 4);
-                    SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                    SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                     this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                     DataToRead[ii] = ReceiveBuffer[0];
                     ii += 0x01;
@@ -142,7 +142,7 @@ namespace OpticsLib
                 TransmitBuffer[3] = 0x01;
                 this.USB_I2C.Write(TransmitBuffer, 0, 4);
                 // Receive read data and status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 Thread.Sleep(6);
                 DataToRead[255] = ReceiveBuffer[0];
@@ -155,7 +155,7 @@ namespace OpticsLib
                 TransmitBuffer[1] = 0x03;
                 this.USB_I2C.Write(TransmitBuffer, 0, 2); // load instr and address to buffer to send
                 // Receive (and ignore) status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 FlagAdd = ReceiveBuffer[0];
                 Thread.Sleep(6);
@@ -169,7 +169,7 @@ namespace OpticsLib
                     TransmitBuffer[3] = ii;
                     TransmitBuffer[4] = 0x01;
                     this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                    SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                    SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                     this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                     DataToRead[ii] = ReceiveBuffer[0];
                     ii += 0x01;
@@ -182,7 +182,7 @@ namespace OpticsLib
                 TransmitBuffer[4] = 0x01;
                 this.USB_I2C.Write(TransmitBuffer, 0, 5);
                 // Receive read data and status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 Thread.Sleep(6);
                 DataToRead[255] = ReceiveBuffer[0];
@@ -195,7 +195,7 @@ namespace OpticsLib
                 TransmitBuffer[1] = 0x01;
                 this.USB_I2C.Write(TransmitBuffer, 0, 2); // load instr and address to buffer to send
                 // Receive (and ignore) status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 FlagAdd = ReceiveBuffer[0];
                 Thread.Sleep(6);
@@ -214,7 +214,7 @@ namespace OpticsLib
                 TransmitBuffer[4] = DataToWrite;
                 this.USB_I2C.Write(TransmitBuffer, 0, 5); // load instr and address to buffer to send
                 // Receive read data and status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 if (ReceiveBuffer[0] == 0x00)
                 {
@@ -233,7 +233,7 @@ namespace OpticsLib
                 TransmitBuffer[1] = 0x02;
                 this.USB_I2C.Write(TransmitBuffer, 0, 2); // load instr and address to buffer to send
                 // Receive (and ignore) status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 FlagAdd = ReceiveBuffer[0];
                 Thread.Sleep(6);
@@ -245,7 +245,7 @@ namespace OpticsLib
                 TransmitBuffer[3] = 0x01;
                 TransmitBuffer[4] = XFPPageNum;
                 this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 FlagAdd = ReceiveBuffer[0];
                 Thread.Sleep(100);
@@ -260,7 +260,7 @@ namespace OpticsLib
                         TransmitBuffer[3] = 0x01;
                         TransmitBuffer[4] = XFPPassword[0];
                         this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                         this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                         FlagAdd = ReceiveBuffer[0];
                         Thread.Sleep(100);
@@ -270,7 +270,7 @@ namespace OpticsLib
                         TransmitBuffer[3] = 0x01;
                         TransmitBuffer[4] = XFPPassword[1];
                         this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                         this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                         FlagAdd = ReceiveBuffer[0];
                         Thread.Sleep(100);
@@ -280,7 +280,7 @@ namespace OpticsLib
                         TransmitBuffer[3] = 0x01;
                         TransmitBuffer[4] = XFPPassword[2];
                         this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                         this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                         FlagAdd = ReceiveBuffer[0];
                         Thread.Sleep(100);
@@ -290,7 +290,7 @@ namespace OpticsLib
                         TransmitBuffer[3] = 0x01;
                         TransmitBuffer[4] = XFPPassword[3];
                         this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                         this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                         FlagAdd = ReceiveBuffer[0];
                         Thread.Sleep(100);
@@ -303,7 +303,7 @@ namespace OpticsLib
                         TransmitBuffer[3] = 0x01;
                         TransmitBuffer[4] = XFPPassword[0];
                         this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                         this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                         FlagAdd = ReceiveBuffer[0];
                         Thread.Sleep(100);
@@ -313,7 +313,7 @@ namespace OpticsLib
                         TransmitBuffer[3] = 0x01;
                         TransmitBuffer[4] = XFPPassword[1];
                         this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                         this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                         FlagAdd = ReceiveBuffer[0];
                         Thread.Sleep(100);
@@ -323,7 +323,7 @@ namespace OpticsLib
                         TransmitBuffer[3] = 0x01;
                         TransmitBuffer[4] = XFPPassword[2];
                         this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                         this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                         FlagAdd = ReceiveBuffer[0];
                         Thread.Sleep(100);
@@ -333,7 +333,7 @@ namespace OpticsLib
                         TransmitBuffer[3] = 0x01;
                         TransmitBuffer[4] = XFPPassword[3];
                         this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                        SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                         this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                         FlagAdd = ReceiveBuffer[0];
                         Thread.Sleep(100);
@@ -345,7 +345,7 @@ namespace OpticsLib
                 TransmitBuffer[3] = 0x01;
                 TransmitBuffer[4] = DataToWrite;
                 this.USB_I2C.Write(TransmitBuffer, 0, 5);
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 if (ReceiveBuffer[0] == 0x00)
                 {
@@ -364,7 +364,7 @@ namespace OpticsLib
                 TransmitBuffer[1] = 0x03;
                 this.USB_I2C.Write(TransmitBuffer, 0, 2); // load instr and address to buffer to send
                 // Receive (and ignore) status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 FlagAdd = ReceiveBuffer[0];
                 Thread.Sleep(100);
@@ -377,7 +377,7 @@ namespace OpticsLib
                 TransmitBuffer[5] = DataToWrite;
                 this.USB_I2C.Write(TransmitBuffer, 0, 6);
                 // Receive read data and status byte
-                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (1), this.USB_I2C.ReadTimeout);
+                SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 1, this.USB_I2C.ReadTimeout);
                 this.USB_I2C.Read(ReceiveBuffer, 0, 1);
                 if (ReceiveBuffer[0] == 0x00)
                 {
@@ -422,7 +422,7 @@ namespace OpticsLib
             this.USB_I2C.Write(DataArray, 0, 3); // load instruction and address to buffer to send
 
             // Read the status byte sent back
-            SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (2), this.USB_I2C.ReadTimeout);
+            SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 2, this.USB_I2C.ReadTimeout);
             this.USB_I2C.Read(DataArray, 0, 2);
             FlagAdd = DataArray[0];
 
@@ -434,7 +434,7 @@ namespace OpticsLib
             this.USB_I2C.Write(DataArray, 0, 4); // load instruction and address to buffer to send
 
             // Read the status byte sent back
-            SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (2), this.USB_I2C.ReadTimeout);
+            SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 2, this.USB_I2C.ReadTimeout);
             this.USB_I2C.Read(DataArray, 0, 2);
             FlagAdd = DataArray[0];
 
@@ -446,7 +446,7 @@ namespace OpticsLib
             this.USB_I2C.Write(DataArray, 0, 4); // load instruction and address to buffer to send
 
             // Read the status byte sent back
-            SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= (3), this.USB_I2C.ReadTimeout);
+            SpinWait.SpinUntil(() => this.USB_I2C.BytesToRead >= 3, this.USB_I2C.ReadTimeout);
             this.USB_I2C.Read(DataArray, 0, 3);
             FlagAdd = DataArray[0];
             
